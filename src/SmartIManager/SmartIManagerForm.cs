@@ -114,7 +114,7 @@ namespace SmartIManager
             try {
                 while (true)
                 {
-                    if (apiProc.HasExited || webUIProc.HasExited || smptServerProc.HasExited || sqlDbProc.HasExited)
+                    if (apiProc.HasExited || (webUIProc != null && webUIProc.HasExited) || smptServerProc.HasExited || (sqlDbProc != null && sqlDbProc.HasExited))
                     {
                             this.Invoke(new MethodInvoker(() =>
                             {
@@ -144,7 +144,7 @@ namespace SmartIManager
                 return;
             }
             apiSuccess = false;
-            string webUIExeLocation = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Programs\SmartI-Admin\SmartI-Admin.exe";
+            string webUIExeLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "SmartI-Admin", "SmartI-Admin.exe");
             if (Mode == 0) {
                 if (File.Exists(webUIExeLocation))
                 {
