@@ -182,15 +182,11 @@ namespace SmartIManager.Tests
         void Start(string mode)
         {
             form = null;
-            ui = new Thread(() =>
-            {
-                typeof(ManagerForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { mode } });
-                form.Dispose();
-            });
+            ui = new Thread(() => typeof(ManagerForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { mode } }));
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             form = WaitFor(() => Application.OpenForms.OfType<ManagerForm>().FirstOrDefault(f => !f.IsDisposed));
-            WaitFor(() => Field<Thread>("backgroundServicesMonitorThread") != null || MessageBoxes().Any(), 20);
+            WaitFor(() => Field<Thread>("backgroundServicesMonitorThread") != null || MessageBoxes().Any());
         }
 
         void Exit()
