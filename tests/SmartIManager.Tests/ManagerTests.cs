@@ -102,12 +102,12 @@ namespace SmartIManager.Tests
         [Fact]
         public void LaunchAtStartupWritesTheRunValueAndStartsSmartIAfterLoad()
         {
-            object before = Registry.CurrentUser.OpenSubKey(RunKey).GetValue("SmartIManager");
+            object before = RunValue();
             Registry.CurrentUser.OpenSubKey(RunKey, true).DeleteValue("SmartIManager", false);
             Start("1");
             Assert.False(Field<ToolStripMenuItem>("toolStripMenuItemStartup").Checked);
             Click("toolStripMenuItemStartup");
-            Assert.Equal(Application.ExecutablePath, WaitFor(() => Registry.CurrentUser.OpenSubKey(RunKey).GetValue("SmartIManager")));
+            Assert.Equal(Application.ExecutablePath, WaitFor(RunValue));
             Exit();
 
             Stopwatch sinceLoad = Stopwatch.StartNew();
@@ -118,7 +118,7 @@ namespace SmartIManager.Tests
             Process.GetProcessById(smartI).Kill();
 
             Click("toolStripMenuItemStartup");
-            Assert.True(WaitFor(() => Registry.CurrentUser.OpenSubKey(RunKey).GetValue("SmartIManager") == null));
+            Assert.True(WaitFor(() => RunValue() == null));
             Exit();
             if (before != null)
                 Registry.CurrentUser.OpenSubKey(RunKey, true).SetValue("SmartIManager", before);
@@ -221,6 +221,11 @@ namespace SmartIManager.Tests
         static IEnumerable<Form> MessageBoxes()
         {
             return Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList();
+        }
+
+        static object RunValue()
+        {
+            return Registry.CurrentUser.OpenSubKey(RunKey).GetValue("SmartIManager");
         }
 
         T Field<T>(string name)
