@@ -38,10 +38,17 @@ namespace SmartIManager
             Process currentProcess = Process.GetCurrentProcess();
             foreach (Process process in Process.GetProcessesByName(currentProcess.ProcessName))
             {
-                if (currentProcess.MainModule != null && process.MainModule != null &&
-                    process.MainModule.FileName == currentProcess.MainModule.FileName &&
-                    process.Id != currentProcess.Id)
-                    return true;
+                try
+                {
+                    if (currentProcess.MainModule != null && process.MainModule != null &&
+                        process.MainModule.FileName == currentProcess.MainModule.FileName &&
+                        process.Id != currentProcess.Id)
+                        return true;
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    // another user's or an elevated process, whose main module can't be read
+                }
             }
             return false;
         }

@@ -93,7 +93,7 @@ namespace SmartIManager
                     }
                 case Microsoft.Win32.PowerModes.Suspend:
                     {
-                        Process[] smartIProcs = Process.GetProcessesByName("Smart-i");
+                        Process[] smartIProcs = Process.GetProcessesByName("Smart-i").Where(p => p.SessionId == Process.GetCurrentProcess().SessionId).ToArray();
 
                         if (smartIProcs.Length > 0)
                         {
