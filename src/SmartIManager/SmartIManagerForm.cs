@@ -18,7 +18,7 @@ namespace SmartIManager
     {
         Process apiProc;
         Process webUIProc;
-        Process smptServerProc;
+        Process smtpServerProc;
         Process sqlDbProc;
 
         System.Timers.Timer smartILaunchTimer;
@@ -114,7 +114,7 @@ namespace SmartIManager
             try {
                 while (true)
                 {
-                    if (apiProc.HasExited || (webUIProc != null && webUIProc.HasExited) || smptServerProc.HasExited || (sqlDbProc != null && sqlDbProc.HasExited))
+                    if (apiProc.HasExited || (webUIProc != null && webUIProc.HasExited) || smtpServerProc.HasExited || (sqlDbProc != null && sqlDbProc.HasExited))
                     {
                             this.Invoke(new MethodInvoker(() =>
                             {
@@ -166,13 +166,13 @@ namespace SmartIManager
                 return;
             }
             
-            string smptServerFolder = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "../") + @"SmartIAdminUI\smtp-server";
-            smptServerProc = new Process();
-            smptServerProc.StartInfo.FileName = "npm";
-            smptServerProc.StartInfo.Arguments = "start";
-            smptServerProc.StartInfo.WorkingDirectory = smptServerFolder;
-            smptServerProc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            apiSuccess = smptServerProc.Start();
+            string smtpServerFolder = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "../") + @"SmartIAdminUI\smtp-server";
+            smtpServerProc = new Process();
+            smtpServerProc.StartInfo.FileName = "npm";
+            smtpServerProc.StartInfo.Arguments = "start";
+            smtpServerProc.StartInfo.WorkingDirectory = smtpServerFolder;
+            smtpServerProc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            apiSuccess = smtpServerProc.Start();
             if (!apiSuccess)
             {
                 MessageBox.Show("Initialization error - Mail", "Smart-i Manager", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -244,8 +244,8 @@ namespace SmartIManager
             if (webUIProc != null)
                 killProcessTree(webUIProc.Id);
 
-            if (smptServerProc != null)
-                killProcessTree(smptServerProc.Id);
+            if (smtpServerProc != null)
+                killProcessTree(smtpServerProc.Id);
 
             if (sqlDbProc != null)
                 killProcessTree(sqlDbProc.Id);

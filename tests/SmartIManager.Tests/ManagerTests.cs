@@ -41,7 +41,7 @@ namespace SmartIManager.Tests
         {
             Start("1");
             Process api = Field<Process>("apiProc");
-            Process mail = Field<Process>("smptServerProc");
+            Process mail = Field<Process>("smtpServerProc");
 
             Assert.True(WaitFor(() => !(bool)form.Invoke(new Func<bool>(() => form.Visible))));
             Assert.Contains(Root + @"SmartIAdmin\bin\SmartIAdmin.dll", Cmdline(api.Id));
@@ -204,7 +204,7 @@ namespace SmartIManager.Tests
         // npm, and the node that it starts once it has read package.json
         List<int> MailServer()
         {
-            int npm = Field<Process>("smptServerProc").Id;
+            int npm = Field<Process>("smtpServerProc").Id;
             Assert.NotEqual(0, WaitFor(() => Tree(npm).FirstOrDefault(p => Cmdline(p).StartsWith("node\0service.js"))));
             return Tree(npm);
         }
