@@ -135,30 +135,30 @@ namespace SmartIManager
             apiProc.StartInfo.FileName = "dotnet.exe";
             apiProc.StartInfo.Arguments = "\"" + apiExeLocation + "\"";
             apiProc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            bool apiSuccess = apiProc.Start();
-            if (!apiSuccess || apiProc.HasExited)
+            bool success = apiProc.Start();
+            if (!success || apiProc.HasExited)
             {
                 MessageBox.Show("Initialization error - App communication", "Smart-i Manager", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 killProcesses();
                 System.Windows.Forms.Application.Exit();
                 return;
             }
-            apiSuccess = false;
+            success = false;
             string webUIExeLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "SmartI-Admin", "SmartI-Admin.exe");
             if (Mode == 0) {
                 if (File.Exists(webUIExeLocation))
                 {
                     webUIProc = new Process();
                     webUIProc.StartInfo.FileName = webUIExeLocation;
-                    apiSuccess = webUIProc.Start();
+                    success = webUIProc.Start();
                 }
             }
             else
             {
-                apiSuccess = true;
+                success = true;
             }
 
-            if (!apiSuccess)
+            if (!success)
             {
                 MessageBox.Show("Initialization error - AdminUI", "Smart-i Manager", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 killProcesses();
@@ -172,8 +172,8 @@ namespace SmartIManager
             smtpServerProc.StartInfo.Arguments = "start";
             smtpServerProc.StartInfo.WorkingDirectory = smtpServerFolder;
             smtpServerProc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            apiSuccess = smtpServerProc.Start();
-            if (!apiSuccess)
+            success = smtpServerProc.Start();
+            if (!success)
             {
                 MessageBox.Show("Initialization error - Mail", "Smart-i Manager", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 killProcesses();
