@@ -37,7 +37,7 @@ namespace SmartIManager
             Microsoft.Win32.SystemEvents.PowerModeChanged += OnPowerChange;
 
             libCleanupTimer = new System.Timers.Timer();
-            libCleanupTimer.Interval = Convert.ToDouble(60 * 60 * 1000);
+            libCleanupTimer.Interval = 60 * 60 * 1000;
             libCleanupTimer.Elapsed += new System.Timers.ElapsedEventHandler((s, e) =>
             {
                 string[] files = System.IO.Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp");
